@@ -2728,6 +2728,10 @@ public sealed partial class MainForm : Form
             + $"\n・保存先: {output}\n\n開始しますか？";
     }
 
+    private bool ConfirmCurrentJobSettings()
+        => MessageBox.Show(this, BuildCurrentJobSummary(), "処理内容の確認", MessageBoxButtons.YesNo, MessageBoxIcon.Question)
+            == DialogResult.Yes;
+
     private bool IsFormatOperationSelected => _formatOperationCard.Checked;
     private bool IsResizeOperationSelected => _resizeOperationCard.Checked;
     private bool IsMetadataOperationSelected => _metadataOperationCard.Checked;

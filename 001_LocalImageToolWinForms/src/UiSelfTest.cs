@@ -31,7 +31,7 @@ internal static class UiSelfTest
         "メタデータを削除",
         "選んだ処理の設定へ",
         "不具合のご報告",
-        "support@mail.example",
+        "support@imagetool.example",
         "皆さまからのご報告が品質改善につながります",
     ];
 

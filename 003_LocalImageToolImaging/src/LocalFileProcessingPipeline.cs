@@ -138,7 +138,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
                 return FailedEstimate(request, validationError);
             }
 
-            if (request.Kind is ProcessingFileKind.KeepAsIs)
+            if (request.Kind is ProcessingFileKind.FileRename)
             {
                 return new ImageSizeEstimate(
                     request.SourcePath,
@@ -229,7 +229,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
             return FileProcessingResult.Failed(request, validationError, 0);
         }
 
-        if (request.Kind is ProcessingFileKind.KeepAsIs)
+        if (request.Kind is ProcessingFileKind.FileRename)
         {
             return await CopyAndVerifyAsync(request, cancellationToken).ConfigureAwait(false);
         }
@@ -523,7 +523,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
 
     private static OutputTarget ResolveTarget(ProcessingFileRequest request)
     {
-        if (request.OutputFormat != ImageOutputFormat.OriginalFormat)
+        if (request.OutputFormat != ImageOutputFormat.KeepOriginal)
         {
             return request.OutputFormat switch
             {
@@ -623,7 +623,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
 
         switch (capacity.Mode)
         {
-            case ImageCapacityMode.MegabytesPerFile:
+            case ImageCapacityMode.FileTarget:
                 if (capacity.TargetBytes <= 0)
                 {
                     errorMessage = "1枚ごとの目標容量は1バイト以上で指定してください。";
@@ -633,7 +633,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
                 targetBytes = capacity.TargetBytes;
                 return true;
 
-            case ImageCapacityMode.PercentOfSource:
+            case ImageCapacityMode.SourceRatio:
                 if (capacity.SourceSizePercentage <= 0 || capacity.SourceSizePercentage > 100)
                 {
                     errorMessage = "元容量に対する出力率は0より大きく100以下で指定してください。";
@@ -866,7 +866,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
             return;
         }
 
-        image.FilterType = options.ResamplingStyle == ImageResamplingStyle.Pixelated
+        image.FilterType = options.ResamplingStyle == ImageResamplingStyle.Pixel
             ? FilterType.Point
             : FilterType.Triangle;
 
@@ -894,7 +894,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
                     options.AllowUpscale);
                 break;
 
-            case ImageResizeMode.Pixels:
+            case ImageResizeMode.FitBox:
                 ValidatePositive(options.WidthPixels, "幅");
                 ValidatePositive(options.HeightPixels, "高さ");
                 ResizeToDimensions(image, options);
@@ -927,13 +927,13 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
         var heightScale = options.HeightPixels / (double)image.Height;
         // Crop scales by the larger ratio so the image covers the whole box and the excess is
         // trimmed. Otherwise the smaller ratio fits the image inside the box.
-        var scale = options.FitMode == ImageFitMode.Crop
+        var scale = options.FitMode == ImageFitMode.CenterCrop
             ? Math.Max(widthScale, heightScale)
             : Math.Min(widthScale, heightScale);
 
         ResizeByScale(image, scale, options.AllowUpscale);
 
-        if (options.FitMode != ImageFitMode.Crop)
+        if (options.FitMode != ImageFitMode.CenterCrop)
         {
             return;
         }
@@ -980,7 +980,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
         MagickImage image,
         ImageMetadataRemoval removal)
     {
-        if (removal == ImageMetadataRemoval.Disabled)
+        if (removal == ImageMetadataRemoval.None)
         {
             return;
         }
@@ -1064,7 +1064,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
         string destinationPath,
         CancellationToken cancellationToken)
     {
-        await using var source = new FileStream(
+        using var source = new FileStream(
             sourcePath,
             FileMode.Open,
             FileAccess.Read,
@@ -1073,7 +1073,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
             options: FileOptions.Asynchronous | FileOptions.SequentialScan);
         // CreateNew fails if the temporary path already exists, so this copy never overwrites a
         // file. WriteThrough pushes the data to the device before verification reads it back.
-        await using var destination = new FileStream(
+        using var destination = new FileStream(
             destinationPath,
             FileMode.CreateNew,
             FileAccess.Write,
@@ -1101,8 +1101,8 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
             return false;
         }
 
-        await using var source = File.OpenRead(sourcePath);
-        await using var destination = File.OpenRead(destinationPath);
+        using var source = File.OpenRead(sourcePath);
+        using var destination = File.OpenRead(destinationPath);
         var sourceHash = await SHA256.HashDataAsync(source, cancellationToken).ConfigureAwait(false);
         var destinationHash = await SHA256.HashDataAsync(destination, cancellationToken).ConfigureAwait(false);
 

@@ -55,9 +55,9 @@ public static class PhotoNamingPlanner
         // and flash stay empty for them.
         if (request.Kind != ProcessingFileKind.Image)
         {
-            // Only the ReadMeToGo edition reads the embedded video date; other editions use the
+            // Only the Pro edition reads the embedded video date; other editions use the
             // file's creation time directly.
-            var captureDate = request.Edition == ProductEdition.ReadMeToGo
+            var captureDate = request.Edition == ProductEdition.Pro
                 ? VideoCaptureDateReader.Read(request.SourcePath).CaptureDate
                 : File.GetCreationTime(request.SourcePath);
             return new PhotoNamingData(stem, captureDate);
@@ -98,7 +98,7 @@ public static class PhotoNamingPlanner
             {
                 ImageOutputFormat.Jpeg => ".jpg",
                 ImageOutputFormat.Png => ".png",
-                ImageOutputFormat.Webp => ".webp",
+                ImageOutputFormat.WebP => ".webp",
                 _ => Path.GetExtension(request.EffectiveDesiredFileName)
             };
 

@@ -1,8 +1,5 @@
-using LocalImageTool.Core.Exif;
-using LocalImageTool.Core.Logging;
 using LocalImageTool.Core.Naming;
 using LocalImageTool.Core.Processing;
-using LocalImageTool.Core.Safety;
 
 namespace LocalImageTool.Imaging;
 
@@ -20,5 +17,5 @@ public sealed record PhotoNamingPlanItem(
 /// </summary>
 public sealed record VideoCaptureDateResult(
     DateTime CaptureDate,
-    bool FromEmbeddedMetadata,
+    bool HasEmbeddedDate,
     string Source);

@@ -132,6 +132,40 @@ public static partial class VideoCaptureDateReader
         return null;
     }
 
+    /// <summary>
+    /// mvhd is a full box: one version byte and three flag bytes, then the creation time, 32-bit
+    /// in version 0 and 64-bit in version 1. Zero means the time was never set.
+    /// </summary>
+    private static DateTime? ReadMovieHeaderTime(Stream stream, long contentStart, long boxEnd)
+    {
+        Span<byte> buffer = stackalloc byte[8];
+        if (contentStart + 4 > boxEnd)
+        {
+            return null;
+        }
+
+        stream.Position = contentStart;
+        stream.ReadExactly(buffer[..4]);
+        var timeSize = buffer[0] switch
+        {
+            0 => 4,
+            1 => 8,
+            _ => 0
+        };
+        if (timeSize == 0 || contentStart + 4 + timeSize > boxEnd)
+        {
+            return null;
+        }
+
+        stream.ReadExactly(buffer[..timeSize]);
+        var seconds = timeSize == 8
+            ? BinaryPrimitives.ReadUInt64BigEndian(buffer)
+            : BinaryPrimitives.ReadUInt32BigEndian(buffer);
+        return seconds == 0 || seconds > (ulong)(DateTimeOffset.MaxValue - QuickTimeEpoch).TotalSeconds
+            ? null
+            : QuickTimeEpoch.AddSeconds(seconds).LocalDateTime;
+    }
+
     private static DateTime? ReadAviIditTime(string path)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);

@@ -4,7 +4,7 @@ public static class RecursiveFileDiscovery
 {
     public static IReadOnlyList<DiscoveredFile> Discover(
         string rootDirectory,
-        IReadOnlySet<string> allowedExtensions,
+        ISet<string> allowedExtensions,
         IEnumerable<string>? excludedDirectories = null,
         CancellationToken cancellationToken = default)
     {

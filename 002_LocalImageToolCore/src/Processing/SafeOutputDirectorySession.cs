@@ -50,9 +50,9 @@ public sealed class SafeOutputDirectorySession
                     File.Move(temporaryPath, finalPath, overwrite: false);
                     return new OutputCommitResult(
                         finalPath,
-                        DesiredFileName: desiredFileName,
+                        RequestedFileName: desiredFileName,
                         FinalFileName: finalName,
-                        WasShortened: finalName.Length < unconstrainedName.Length);
+                        FileNameShortened: finalName.Length < unconstrainedName.Length);
                 }
                 catch (IOException) when (File.Exists(finalPath) && File.Exists(temporaryPath))
                 {
