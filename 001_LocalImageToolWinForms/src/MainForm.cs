@@ -1661,7 +1661,7 @@ public sealed partial class MainForm : Form
             : Path.Combine(importRoot.ImportRoot!, "LocalImageTool_Output");
     }
 
-    private bool IsPhotoNamingActive => _capabilities.SupportsPhotoNaming && _photoNamingInput.Checked;
+    private bool IsPhotoNamingActive => IsFormatOperationSelected && _capabilities.SupportsPhotoNaming && _photoNamingInput.Checked;
 
     private PhotoNamingOptions BuildPhotoNamingOptions()
     {
