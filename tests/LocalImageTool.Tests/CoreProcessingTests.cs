@@ -247,6 +247,8 @@ public sealed class CoreProcessingTests
         Assert.Equal("20210704_183005_f2.8_1-250s_400_noflash_007_IMG_1.jpg", PhotoFileNameFormatter.Format(options, data, 7, ".jpg"));
 
         Assert.Equal("x-x_a_b.png", PhotoFileNameFormatter.Format(new PhotoNamingOptions("{yyyy}-{iso}_a:b", "x"), new PhotoNamingData("IMG_2"), 1, ".png"));
+        Assert.Equal("unknown_unknown_003.png", PhotoFileNameFormatter.Format(new PhotoNamingOptions("{yyyy}{MM}{dd}_{HH}{mm}{ss}_{seq}", "unknown"), new PhotoNamingData("b_sky"), 3, ".png"));
+        Assert.Equal("x-x.png", PhotoFileNameFormatter.Format(new PhotoNamingOptions("{yyyy}-{MM}", "x"), new PhotoNamingData("IMG_3"), 1, ".png"));
     }
 
     [Fact]
@@ -298,5 +300,23 @@ public sealed class CoreProcessingTests
         await cache.GetOrLoadAsync(b);
         await cache.GetOrLoadAsync(folder.File("c.jpg", 400));
         Assert.NotSame(first, await cache.GetOrLoadAsync(a));
+    }
+
+    [Fact]
+    public async Task SourceCacheReadsAFileAgainOnceItsLengthOrWriteTimeChanges()
+    {
+        using var folder = new TempFolder();
+        using var cache = new AdaptiveSourceByteCache();
+        cache.Configure(1000, 500);
+        var path = folder.File("x.png", 10);
+        await cache.GetOrLoadAsync(path);
+
+        File.WriteAllBytes(path, [9, 9, 9]);
+        Assert.Equal(new byte[] { 9, 9, 9 }, await cache.GetOrLoadAsync(path));
+
+        var written = File.GetLastWriteTimeUtc(path);
+        File.WriteAllBytes(path, [7, 7, 7]);
+        File.SetLastWriteTimeUtc(path, written.AddSeconds(-10));
+        Assert.Equal(new byte[] { 7, 7, 7 }, await cache.GetOrLoadAsync(path));
     }
 }

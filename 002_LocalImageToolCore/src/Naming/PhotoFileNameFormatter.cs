@@ -1,11 +1,13 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace LocalImageTool.Core.Naming;
 
 /// <summary>
 /// Pattern tokens: {yyyy} {MM} {dd} {HH} {mm} {ss} {aperture} {shutter} {iso} {flash} {seq}
-/// {original}; MissingValue stands in for a value the file does not have.
+/// {original}; MissingValue stands in for a value the file does not have, once for each run of
+/// adjacent date tokens when there is no capture date.
 /// </summary>
 public sealed record PhotoNamingOptions(string Pattern, string MissingValue)
 {
@@ -29,7 +31,10 @@ public static class PhotoFileNameFormatter
         string Date(string format) => data.CaptureDate?.ToString(format, CultureInfo.InvariantCulture) ?? options.MissingValue;
         string Value(string? value) => string.IsNullOrWhiteSpace(value) ? options.MissingValue : value!;
 
-        var name = new StringBuilder(options.Pattern)
+        var pattern = data.CaptureDate is null
+            ? Regex.Replace(options.Pattern, @"(\{(yyyy|MM|dd|HH|mm|ss)\})+", _ => options.MissingValue)
+            : options.Pattern;
+        var name = new StringBuilder(pattern)
             .Replace("{yyyy}", Date("yyyy"))
             .Replace("{MM}", Date("MM"))
             .Replace("{dd}", Date("dd"))

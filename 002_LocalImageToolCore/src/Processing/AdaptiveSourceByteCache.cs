@@ -2,13 +2,14 @@ namespace LocalImageTool.Core.Processing;
 
 /// <summary>
 /// Keeps source files' bytes in memory within a byte budget, evicting the least recently used,
-/// so an estimate and the run that follows read each file from disk once.
+/// so an estimate and the run that follows read each file from disk once. An entry serves only while
+/// the file's length and last-write time are what they were when it was read.
 /// </summary>
 public sealed class AdaptiveSourceByteCache : IDisposable
 {
     private readonly object _gate = new();
-    private readonly LinkedList<(string Path, byte[] Bytes)> _entries = new();
-    private readonly Dictionary<string, LinkedListNode<(string Path, byte[] Bytes)>> _index = new(StringComparer.OrdinalIgnoreCase);
+    private readonly LinkedList<(string Path, byte[] Bytes, long Length, DateTime LastWriteTimeUtc)> _entries = new();
+    private readonly Dictionary<string, LinkedListNode<(string Path, byte[] Bytes, long Length, DateTime LastWriteTimeUtc)>> _index = new(StringComparer.OrdinalIgnoreCase);
     private long _budgetBytes;
     private long _maximumFileBytes;
     private long _cachedBytes;
@@ -33,19 +34,25 @@ public sealed class AdaptiveSourceByteCache : IDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         var fullPath = Path.GetFullPath(path);
+        var file = new FileInfo(fullPath);
         long limit;
         lock (_gate)
         {
             if (_index.TryGetValue(fullPath, out var node))
             {
                 _entries.Remove(node);
-                _entries.AddFirst(node);
-                return node.Value.Bytes;
+                if (node.Value.Length == file.Length && node.Value.LastWriteTimeUtc == file.LastWriteTimeUtc)
+                {
+                    _entries.AddFirst(node);
+                    return node.Value.Bytes;
+                }
+                _index.Remove(fullPath);
+                _cachedBytes -= node.Value.Bytes.LongLength;
             }
             limit = Math.Min(_budgetBytes, _maximumFileBytes);
         }
 
-        if (limit <= 0 || new FileInfo(fullPath).Length > limit)
+        if (limit <= 0 || file.Length > limit)
         {
             return null;
         }
@@ -55,7 +62,7 @@ public sealed class AdaptiveSourceByteCache : IDisposable
         {
             if (!_index.ContainsKey(fullPath) && bytes.LongLength <= Math.Min(_budgetBytes, _maximumFileBytes))
             {
-                _index[fullPath] = _entries.AddFirst((fullPath, bytes));
+                _index[fullPath] = _entries.AddFirst((fullPath, bytes, file.Length, file.LastWriteTimeUtc));
                 _cachedBytes += bytes.LongLength;
                 Evict();
             }
