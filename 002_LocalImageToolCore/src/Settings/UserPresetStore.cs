@@ -54,11 +54,11 @@ public sealed class UserPresetStore
         ArgumentNullException.ThrowIfNull(preset);
         if (string.IsNullOrWhiteSpace(preset.Name))
         {
-            throw new ArgumentException("プリセット名を入力してください。", nameof(preset));
+            throw new ArgumentException("プリセット名を入力してください。");
         }
         if (preset.Name.Length > MaximumNameLength)
         {
-            throw new ArgumentException($"プリセット名は{MaximumNameLength}文字以内で入力してください。", nameof(preset));
+            throw new ArgumentException($"プリセット名は{MaximumNameLength}文字以内で入力してください。");
         }
         var presets = Load().Where(item => !IsSameName(item, preset.Name)).ToList();
         presets.Add(preset);
