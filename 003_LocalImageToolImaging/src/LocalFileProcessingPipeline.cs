@@ -158,6 +158,18 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
 
             var target = ResolveTarget(request);
 
+            if (target.Format == MagickFormat.Jpeg &&
+                request.JpegQuality is < 1 or > 100)
+            {
+                return FailedEstimate(request, "JPEG画質は1から100の範囲で指定してください。");
+            }
+
+            if (target.Format == MagickFormat.WebP &&
+                request.WebPQuality is < 1 or > 100)
+            {
+                return FailedEstimate(request, "WebP画質は1から100の範囲で指定してください。");
+            }
+
             if (!TryResolveTargetBytes(request, target.Format, out var targetBytes, out var targetError))
             {
                 return FailedEstimate(request, targetError!);
@@ -569,12 +581,12 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
         switch (format)
         {
             case MagickFormat.Jpeg:
-                // JPEG has no alpha channel. Compositing over white and then removing alpha makes
-                // transparent areas white instead of leaving undefined colour.
+                // JPEG has no alpha channel. Compositing white behind the picture and then removing
+                // alpha makes transparent areas white instead of leaving undefined colour.
                 if (image.HasAlpha)
                 {
                     using var white = new MagickImage(MagickColors.White, image.Width, image.Height);
-                    image.Composite(white, CompositeOperator.Over);
+                    image.Composite(white, CompositeOperator.DstOver);
                     image.BackgroundColor = MagickColors.White;
                     image.Alpha(AlphaOption.Remove);
                 }

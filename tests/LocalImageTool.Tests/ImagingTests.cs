@@ -63,6 +63,23 @@ public sealed class ImagingTests : IDisposable
     }
 
     [Fact]
+    public async Task JpegFlattensTranslucentPixelsOnWhite()
+    {
+        var source = Path.Combine(_folder.Path, "translucent.png");
+        using (var image = new MagickImage(new MagickColor("#FF000080"), 40, 30))
+        {
+            image.Write(source);
+        }
+
+        var result = await RunAsync(Request(source, ImageOutputFormat.Jpeg));
+
+        using var output = new MagickImage(result.OutputPath!);
+        var pixel = output.GetPixels().GetPixel(20, 15).ToColor()!;
+        Assert.InRange(pixel.R, 250, 255);
+        Assert.InRange(pixel.G, 115, 140);
+    }
+
+    [Fact]
     public async Task CapacityTargetsAreMetOrProtectedAtQualityForty()
     {
         var source = Photo("big.jpg", 1200, 900);
