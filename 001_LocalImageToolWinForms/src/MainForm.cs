@@ -2067,12 +2067,13 @@ public sealed partial class MainForm : Form
             : _capacityModeInput.SelectedIndex == 3
                 ? "KB/全体"
                 : "KB/枚";
-        // Percent mode caps the value at 100. The byte modes allow up to 10,000,000 KB.
-        _capacityValueInput.Maximum = percentageMode ? 100 : 10000000;
+        // Percent mode caps the value at 100, and a larger value becomes 50 before the cap is set.
+        // The byte modes allow up to 10,000,000 KB.
         if (percentageMode && _capacityValueInput.Value > 100)
         {
             _capacityValueInput.Value = 50;
         }
+        _capacityValueInput.Maximum = percentageMode ? 100 : 10000000;
         UpdateControls();
     }
 
