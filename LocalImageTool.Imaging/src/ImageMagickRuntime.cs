@@ -1,5 +1,5 @@
 using ImageMagick;
-using System;
+using LocalImageTool.Core.Processing;
 
 namespace LocalImageTool.Imaging;
 
@@ -42,7 +42,7 @@ public static class ImageMagickRuntime
             }
 
             var sessionDirectory = CreateSessionDirectory(localAppData);
-            var memoryRequest = LocalImageTool.Core.Processing.RamUsagePolicy.ResolveCurrent().ImageMagickMemoryLimitBytes;
+            var memoryRequest = RamUsagePolicy.ResolveCurrent().ImageMagickMemoryLimitBytes;
             var memoryLimit = Math.Clamp(memoryRequest, MinimumMemoryLimit, MaximumMemoryLimit);
             var availableDisk = GetAvailableDiskBytes(sessionDirectory);
             // Disk gets one eighth of free space, clamped to 512 MiB..8 GiB. Example: 40 GiB free
@@ -100,12 +100,12 @@ public static class ImageMagickRuntime
         var runtime = Configuration;
         if (width == 0 || height == 0)
         {
-            throw new System.IO.InvalidDataException("画像の幅または高さを読み取れませんでした。");
+            throw new InvalidDataException("画像の幅または高さを読み取れませんでした。");
         }
 
         if (width > runtime.MaximumWidth || height > runtime.MaximumHeight)
         {
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 $"画像の寸法が対応上限を超えています（最大 {runtime.MaximumWidth:N0} × {runtime.MaximumHeight:N0}）。");
         }
 
@@ -114,7 +114,7 @@ public static class ImageMagickRuntime
         // rejected.
         if (width > runtime.MaximumPixelCount / height)
         {
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 $"画像の総画素数が安全上限 {runtime.MaximumPixelCount:N0} を超えています。");
         }
     }
@@ -128,19 +128,19 @@ public static class ImageMagickRuntime
         {
             try
             {
-                System.IO.Directory.CreateDirectory(root);
+                Directory.CreateDirectory(root);
 
                 // Best-effort cleanup of interrupted sessions left behind by prior hard crashes.
                 CleanupOldSessions(root, DateTime.UtcNow.AddDays(-2));
                 // Process id plus a GUID keeps concurrent instances from sharing a folder.
-                var sessionDirectory = System.IO.Path.Combine(
+                var sessionDirectory = Path.Combine(
                     root,
                     $"session-{Environment.ProcessId}-{Guid.NewGuid():N}");
-                System.IO.Directory.CreateDirectory(sessionDirectory);
+                Directory.CreateDirectory(sessionDirectory);
                 return sessionDirectory;
             }
             catch (Exception exception) when (
-                exception is System.IO.IOException
+                exception is IOException
                 or UnauthorizedAccessException
                 or ArgumentException
                 or NotSupportedException
@@ -150,10 +150,10 @@ public static class ImageMagickRuntime
             }
         }
 
-        throw new System.IO.IOException("画像処理用の一時フォルダを作成できませんでした。", failure);
+        throw new IOException("画像処理用の一時フォルダを作成できませんでした。", failure);
     }
 
-    private static System.Collections.Generic.IEnumerable<string> CandidateTemporaryRoots(string? localAppData)
+    private static IEnumerable<string> CandidateTemporaryRoots(string? localAppData)
     {
         var appData = string.IsNullOrWhiteSpace(localAppData)
             ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
@@ -161,12 +161,12 @@ public static class ImageMagickRuntime
         var candidates = new[]
         {
             appData,
-            System.IO.Path.GetTempPath()
+            Path.GetTempPath()
         };
 
         // Case-insensitive dedup so the same root is not tried twice when both candidates resolve
         // to one path.
-        var returned = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var returned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var candidate in candidates)
         {
             if (string.IsNullOrWhiteSpace(candidate))
@@ -177,7 +177,7 @@ public static class ImageMagickRuntime
             string root;
             try
             {
-                root = System.IO.Path.Combine(System.IO.Path.GetFullPath(candidate), "LocalImageTool", "ImageMagickTemp");
+                root = Path.Combine(Path.GetFullPath(candidate), "LocalImageTool", "ImageMagickTemp");
             }
             catch (Exception exception) when (
                 exception is ArgumentException or NotSupportedException or System.Security.SecurityException)
@@ -196,15 +196,15 @@ public static class ImageMagickRuntime
     {
         try
         {
-            var root = System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(path));
+            var root = Path.GetPathRoot(Path.GetFullPath(path));
             // Returns 0 when the root or free space cannot be read; the caller treats 0 as
             // unknown.
             return string.IsNullOrWhiteSpace(root)
                 ? 0
-                : (ulong)Math.Max(0L, new System.IO.DriveInfo(root).AvailableFreeSpace);
+                : (ulong)Math.Max(0L, new DriveInfo(root).AvailableFreeSpace);
         }
         catch (Exception exception) when (
-            exception is System.IO.IOException or UnauthorizedAccessException or ArgumentException)
+            exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
             // If disk capacity is unavailable, still use a conservative ImageMagick Disk limit.
             return 0;
@@ -215,21 +215,21 @@ public static class ImageMagickRuntime
     {
         try
         {
-            foreach (var directory in System.IO.Directory.EnumerateDirectories(root, "session-*", System.IO.SearchOption.TopDirectoryOnly))
+            foreach (var directory in Directory.EnumerateDirectories(root, "session-*", SearchOption.TopDirectoryOnly))
             {
                 try
                 {
-                    if (System.IO.Directory.GetLastWriteTimeUtc(directory) < thresholdUtc)
+                    if (Directory.GetLastWriteTimeUtc(directory) < thresholdUtc)
                     {
-                        System.IO.Directory.Delete(directory, recursive: true);
+                        Directory.Delete(directory, recursive: true);
                     }
                 }
-                catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
                 }
             }
         }
-        catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
         }
     }
@@ -238,12 +238,12 @@ public static class ImageMagickRuntime
     {
         try
         {
-            if (System.IO.Directory.Exists(directory))
+            if (Directory.Exists(directory))
             {
-                System.IO.Directory.Delete(directory, recursive: true);
+                Directory.Delete(directory, recursive: true);
             }
         }
-        catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
         }
     }

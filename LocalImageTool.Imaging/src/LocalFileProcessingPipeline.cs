@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.IO;
 using System.Security.Cryptography;
 using ImageMagick;
 using LocalImageTool.Core.Processing;
@@ -86,7 +85,7 @@ public sealed class LocalFileProcessingPipeline : IWorkerFileProcessingPipeline
 
     public LocalFileProcessingPipeline()
     {
-        ImageMagickRuntime.EnsureInitialized(null);
+        ImageMagickRuntime.EnsureInitialized();
     }
 
     public Task<FileProcessingResult> ProcessAsync(
