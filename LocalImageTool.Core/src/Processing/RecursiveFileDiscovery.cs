@@ -31,7 +31,7 @@ public static class RecursiveFileDiscovery
             var directory = pending.Pop();
             // Exclusion is checked when a folder is popped, so an excluded folder and everything
             // beneath it is never listed.
-            if (excluded.Any(excluded => IsSameOrDescendant(directory, excluded)))
+            if (excluded.Any(excludedDirectory => IsSameOrDescendant(directory, excludedDirectory)))
             {
                 continue;
             }
